@@ -72,8 +72,8 @@ public partial class MainWindow : WpfWindow
         {
             var centralServerUri = ServerConfiguration.LoadCentralServer();
             _centralServer = centralServerUri is null ? null : new CentralServerClient(centralServerUri);
-            _server = new LocalSignalingServer(_sessions, LocalPort, embeddedCustomerPage: _centralServer is null,
-                redirectCustomerPageUri: _centralServer?.BaseUri.ToString());
+            _server = new LocalSignalingServer(_sessions, LocalPort, allowLan: _centralServer is null,
+                externalApiBaseUrl: _centralServer?.BaseUri.ToString());
             await _server.StartAsync(_shutdown.Token);
             if (_centralServer is null)
             {
@@ -138,7 +138,7 @@ public partial class MainWindow : WpfWindow
         ActivePanel.Visibility = WpfVisibility.Collapsed;
         NewSessionButton.Visibility = WpfVisibility.Collapsed;
         _session = _centralServer is null ? _sessions.CreateSession() : await _centralServer.CreateSessionAsync(_shutdown.Token);
-        _currentState = SessionState.WaitingForTechnician;
+        _currentState = SessionState.Created;
         _lanDiscovery?.SetAddress(_session.Code);
         _capturedFrameCount = 0;
         _bridgedFrameCount = 0;
@@ -229,7 +229,7 @@ public partial class MainWindow : WpfWindow
                     _input.Enable();
                     break;
                 case "capture-ready"
-                    when _currentState is SessionState.ConsentGranted or SessionState.StartingWebRtc:
+                    when _currentState is SessionState.Accepted or SessionState.Connecting:
                     _technicalLog.Write("capture-ready-received", _session?.SessionId, _currentState);
                     _capture.Start();
                     break;
@@ -374,7 +374,7 @@ public partial class MainWindow : WpfWindow
         // locally here and polling later brings it in line.
         if (_centralServer is null)
         {
-            if (!_sessions.RespondToClaim(_session.CustomerToken, accepted: true))
+            if (!_sessions.RespondToClaim(_session.CustomerToken, accept: true))
             {
                 ShowError("Die Anfrage konnte nicht angenommen werden. Bitte eine neue Sitzung starten.");
                 return;
@@ -384,20 +384,20 @@ public partial class MainWindow : WpfWindow
         {
             try
             {
-                await _centralServer.RespondAsync(_session.CustomerToken, accepted: true, _shutdown.Token);
+                await _centralServer.RespondAsync(_session.CustomerToken, accept: true, _shutdown.Token);
             }
             catch (Exception exception)
             {
                 ShowError("Zustimmung konnte nicht übermittelt werden: " + SafeMessage(exception));
                 return;
             }
-            _currentState = SessionState.ConsentGranted;
+            _currentState = SessionState.Accepted;
         }
         ConsentPanel.Visibility = WpfVisibility.Collapsed;
         ActivePanel.Visibility = WpfVisibility.Visible;
         ActiveDescriptionText.Text = "Der ausgewählte Bildschirm wird jetzt automatisch übertragen. Der Techniker kann bei mehreren Bildschirmen umschalten.";
         SetStatus("Verbindung wird aufgebaut", "#FFF3CD", "#6F4A00");
-        _technicalLog.Write("consent-accepted", _session.SessionId, SessionState.ConsentGranted);
+        _technicalLog.Write("consent-accepted", _session.SessionId, SessionState.Accepted);
         await CustomerWebView.ExecuteScriptAsync("window.customerSession.acceptNativeCapture()");
     }
 
@@ -449,7 +449,7 @@ public partial class MainWindow : WpfWindow
         }
         if (_centralServer is null)
         {
-            if (!_sessions.RespondToClaim(_session.CustomerToken, accepted: false))
+            if (!_sessions.RespondToClaim(_session.CustomerToken, accept: false))
             {
                 return;
             }
@@ -458,7 +458,7 @@ public partial class MainWindow : WpfWindow
         {
             try
             {
-                await _centralServer.RespondAsync(_session.CustomerToken, accepted: false, _shutdown.Token);
+                await _centralServer.RespondAsync(_session.CustomerToken, accept: false, _shutdown.Token);
             }
             catch (Exception exception)
             {
@@ -536,10 +536,10 @@ public partial class MainWindow : WpfWindow
         _technicalLog.Write("state-changed", snapshot.SessionId, snapshot.State);
         switch (snapshot.State)
         {
-            case SessionState.WaitingForTechnician:
+            case SessionState.Created:
                 SetStatus("Wartet auf Techniker", "#E7EEF8", "#172033");
                 break;
-            case SessionState.TechnicianConnected:
+            case SessionState.Claimed:
                 TechnicianText.Text = (snapshot.TechnicianLabel ?? "Lokaler Techniker") +
                     " möchte eine Sitzung starten.";
                 ConsentPanel.Visibility = WpfVisibility.Visible;
@@ -552,10 +552,10 @@ public partial class MainWindow : WpfWindow
                 Topmost = false;
                 AcceptButton.Focus();
                 break;
-            case SessionState.ConsentGranted:
+            case SessionState.Accepted:
                 SetStatus("Verbindung wird aufgebaut", "#FFF3CD", "#6F4A00");
                 break;
-            case SessionState.StartingWebRtc:
+            case SessionState.Connecting:
                 ActivePanel.Visibility = WpfVisibility.Visible;
                 SetStatus("Verbindung wird aufgebaut", "#FFF3CD", "#6F4A00");
                 break;
@@ -656,7 +656,7 @@ public partial class MainWindow : WpfWindow
                 // The state is re-checked on the UI thread because the session may have ended
                 // between capture and dispatch; frames are only forwarded after consent.
                 if (_webViewReady && !_closing &&
-                    _currentState is SessionState.ConsentGranted or SessionState.StartingWebRtc or SessionState.Active)
+                    _currentState is SessionState.Accepted or SessionState.Connecting or SessionState.Active)
                 {
                     PostScreenFrame(frame);
                     var bridgedCount = Interlocked.Increment(ref _bridgedFrameCount);

@@ -1,0 +1,3 @@
+namespace Fernwartung.SupportApp;
+
+internal sealed record CapturedScreenFrame(byte[] JpegBytes, int Width, int Height, double CaptureMilliseconds);
