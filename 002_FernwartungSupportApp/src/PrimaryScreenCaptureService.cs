@@ -99,7 +99,9 @@ internal sealed class PrimaryScreenCaptureService
             }
             _loopCancellation = new CancellationTokenSource();
             var cancellationToken = _loopCancellation.Token;
-            _loop = Task.Factory.StartNew(() => CaptureLoop(cancellationToken), cancellationToken,
+            // The loop watches the token itself; handing it to StartNew as well would cancel a loop that
+            // has not begun yet, and StopAsync would then throw instead of returning.
+            _loop = Task.Factory.StartNew(() => CaptureLoop(cancellationToken), CancellationToken.None,
                 TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
     }
