@@ -18,6 +18,7 @@
   let activeReported = false;
 
   const setStatus = text => { statusText.textContent = text; };
+  const displayConfigurationOf = message => ({ type: 'display-configuration', displays: message.displays, selectedDisplayId: message.selectedDisplayId });
   const diagnostic = (eventName, detail) => post({ type: 'diagnostic', eventName, detail: detail === undefined ? undefined : String(detail) });
 
   async function drawFrame(blob, width, height) {
@@ -39,7 +40,7 @@
     closeConnection();
     session = message;
     base = apiBase(message.policyServerUrl);
-    displayConfiguration = { type: 'display-configuration', displays: message.displays, selectedDisplayId: message.selectedDisplayId };
+    displayConfiguration = displayConfigurationOf(message);
     firstFrameDrawn = false;
     activeReported = false;
     setStatus('Bereit. Ihre Adresse kann an den Techniker weitergegeben werden.');
@@ -142,7 +143,7 @@
       if (message.type === 'initialize') {
         initialize(message);
       } else if (message.type === 'display-configuration') {
-        displayConfiguration = { type: 'display-configuration', displays: message.displays, selectedDisplayId: message.selectedDisplayId };
+        displayConfiguration = displayConfigurationOf(message);
         sendOn(channel, displayConfiguration);
       } else if (message.type === 'screen-frame') {
         drawFrame(new Blob([Uint8Array.from(atob(message.jpegBase64), character => character.charCodeAt(0))], { type: 'image/jpeg' }), message.width, message.height);
