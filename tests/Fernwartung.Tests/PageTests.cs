@@ -86,6 +86,7 @@ public sealed class PageTests : IAsyncLifetime
 
         await technician.ClickAsync("#remote");
         await technician.Keyboard.PressAsync("KeyA");
+        await technician.Mouse.WheelAsync(0, 100);
         await technician.SelectOptionAsync("#display", @"\\.\DISPLAY2");
         await WaitUntilAsync(customer, "window.posted.some(message => message.type === 'control' && message.payload.type === 'display-select' && message.payload.displayId.endsWith('DISPLAY2'))");
         var commands = await ControlCommandsAsync(customer);
@@ -94,6 +95,7 @@ public sealed class PageTests : IAsyncLifetime
         Assert.Contains(new MouseButtonCommand("left", false), commands);
         Assert.Contains(new KeyCommand("KeyA", true, false), commands);
         Assert.Contains(new KeyCommand("KeyA", false, false), commands);
+        Assert.Contains(new MouseWheelCommand(120), commands);
 
         await technician.ClickAsync("#end");
         await WaitUntilAsync(() => _sessions.CurrentSnapshot()!.State == SessionState.Ended);

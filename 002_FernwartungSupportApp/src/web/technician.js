@@ -125,7 +125,8 @@
   video.addEventListener('contextmenu', event => event.preventDefault());
   video.addEventListener('wheel', event => {
     event.preventDefault();
-    send({ type: 'wheel', deltaY: Math.max(-1200, Math.min(1200, Math.round(event.deltaY))) });
+    // The browser's deltaY is in pixels, 100 a notch; Windows counts 120 (WHEEL_DELTA) a notch.
+    send({ type: 'wheel', deltaY: Math.max(-1200, Math.min(1200, Math.round(event.deltaY * 1.2))) });
   }, { passive: false });
   video.addEventListener('keydown', key('down'));
   video.addEventListener('keyup', key('up'));
