@@ -135,7 +135,7 @@ internal sealed class LocalSignalingServer : IAsyncDisposable
         _application = null;
     }
 
-    internal void MapApi(WebApplication app)
+    private void MapApi(WebApplication app)
     {
         app.MapPost("/api/session/claim", async (HttpContext context) =>
         {
@@ -222,7 +222,7 @@ internal sealed class LocalSignalingServer : IAsyncDisposable
         return token is null ? null : _sessions.Authenticate(token);
     }
 
-    internal static string? ReadBearerToken(HttpContext context)
+    private static string? ReadBearerToken(HttpContext context)
     {
         const string prefix = "Bearer ";
         var value = context.Request.Headers.Authorization.ToString();
