@@ -93,12 +93,13 @@ public sealed class SessionService
 
             // Expiry is evaluated lazily on access; without this call a stale Created session
             // could still be claimed after ExpiresAt.
+            var previousState = _session.State;
             ExpireIfNecessaryUnsafe(_session);
             if (_session.State == SessionState.Expired)
             {
-                // Only the expired branch emits an event, because only it may have changed state
-                // here.
-                snapshot = SnapshotUnsafe(_session);
+                // Of the refusals only the expired one emits an event, and only when this call
+                // expired the session.
+                snapshot = previousState != SessionState.Expired ? SnapshotUnsafe(_session) : null;
                 result = new ClaimResult(false, "expired");
             }
             else if (_session.State != SessionState.Created)
@@ -215,8 +216,9 @@ public sealed class SessionService
                 return null;
             }
 
+            var previousState = _session.State;
             ExpireIfNecessaryUnsafe(_session);
-            if (_session.State == SessionState.Expired)
+            if (_session.State != previousState)
             {
                 expiredSnapshot = SnapshotUnsafe(_session);
             }
