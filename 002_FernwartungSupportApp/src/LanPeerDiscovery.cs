@@ -62,6 +62,8 @@ internal sealed class LanPeerDiscovery : IAsyncDisposable
             }
             catch (OperationCanceledException) { break; }
             catch (JsonException) { } catch (SocketException) when (_shutdown.IsCancellationRequested) { break; }
+            // Windows reports a querier that closed before our reply arrived as a reset on the next receive.
+            catch (SocketException exception) when (exception.SocketErrorCode == SocketError.ConnectionReset) { }
         }
     }
     private static string Hash(string address) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(address)));

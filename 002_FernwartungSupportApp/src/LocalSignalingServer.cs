@@ -83,8 +83,9 @@ internal sealed class LocalSignalingServer : IAsyncDisposable
         // Unmatched paths return the page so client-side routes still load; it must follow MapApi
         // so API routes are matched first.
         app.MapFallbackToFile("index.html");
-        await app.StartAsync(cancellationToken);
+        // Held before starting, so DisposeAsync also releases an app whose start failed.
         _application = app;
+        await app.StartAsync(cancellationToken);
     }
 
     internal static string PrepareWebRoot(bool forceEmbedded = false)

@@ -580,6 +580,8 @@ public partial class MainWindow : WpfWindow
                 break;
             case SessionState.Failed:
                 _input.DisableAndReleaseAll();
+                // A connection failure after the capture started must stop it as well.
+                _ = _capture.StopAsync();
                 SetTerminalUi("Verbindungsfehler", snapshot.ErrorMessage ?? "Die direkte Verbindung konnte nicht hergestellt werden.");
                 break;
         }
@@ -832,11 +834,13 @@ public partial class MainWindow : WpfWindow
             {
                 return; // Avoid reading/encoding clipboard contents while nothing changed.
             }
-            _lastClipboardSequence = sequenceNumber;
             // Images take priority over text. When the clipboard holds an image, its text is not
             // sent.
             if (ClipboardImageTransfer.TryReadPng(out var pngBase64, out var imageFingerprint))
             {
+                // The sequence is stored only once the clipboard was read, so a read that fails
+                // while another application holds the clipboard is retried on the next tick.
+                _lastClipboardSequence = sequenceNumber;
                 if (imageFingerprint == _lastClipboardImageFingerprint)
                 {
                     return;
@@ -848,6 +852,7 @@ public partial class MainWindow : WpfWindow
                 return;
             }
             var text = WpfClipboard.ContainsText() ? WpfClipboard.GetText() : string.Empty;
+            _lastClipboardSequence = sequenceNumber;
             // Text that is too large, or identical to what was last sent or received, is skipped
             // without showing an error.
             if (text.Length > 16_384 || text == _lastClipboardText)

@@ -115,10 +115,12 @@ public partial class TechnicianWindow : Window
                 return;
             }
 
-            _lastClipboardSequence = sequence;
             // An image takes precedence over text when the clipboard holds both.
             if (ClipboardImageTransfer.TryReadPng(out var imageBase64, out var imageFingerprint))
             {
+                // The sequence is stored only once the clipboard was read, so a read that fails
+                // while another process holds the clipboard is retried on the next tick.
+                _lastClipboardSequence = sequence;
                 // The same image content is not sent again even after a new sequence number.
                 if (imageFingerprint == _lastClipboardImageFingerprint)
                 {
@@ -137,6 +139,7 @@ public partial class TechnicianWindow : Window
             // With no text an empty string is used, which differs from the initial null, so an
             // empty clipboard is sent once.
             var text = Clipboard.ContainsText() ? Clipboard.GetText() : string.Empty;
+            _lastClipboardSequence = sequence;
             if (text.Length > 16_384 || text == _lastClipboardText)
             {
                 return;
