@@ -193,8 +193,7 @@ public sealed class SessionService
             session.State = SessionState.Failed;
             // errorCode falls back to "connection-failed" when blank, capped at 64 characters; the
             // message is capped at 240 and may stay null.
-            var cleanCode = SanitizeError(errorCode, 64, "connection-failed");
-            session.ErrorCode = cleanCode;
+            session.ErrorCode = SanitizeError(errorCode, 64, "connection-failed");
             session.ErrorMessage = SanitizeError(errorMessage, 240, null);
             session.EndedAt = _timeProvider.GetUtcNow();
             session.Signals.Clear();
@@ -310,12 +309,11 @@ public sealed class SessionService
                 return null;
             }
 
-            // Despite the name this holds the previous state; any change here can only be Created
-            // to Expired.
-            var wasTerminal = _session.State;
+            // Any change here can only be Created to Expired.
+            var previousState = _session.State;
             ExpireIfNecessaryUnsafe(_session);
             snapshot = SnapshotUnsafe(_session);
-            if (wasTerminal != _session.State)
+            if (previousState != _session.State)
             {
                 expiredSnapshot = snapshot;
             }
@@ -412,7 +410,7 @@ public sealed class SessionService
 
     private static byte[] HashToken(string token)
     {
-        // URL-safe Base64 ohne Padding.
+        // URL-safe Base64 without padding.
         var base64 = token.Replace('-', '+').Replace('_', '/') + Padding(token);
         return SHA256.HashData(Convert.FromBase64String(base64));
     }
