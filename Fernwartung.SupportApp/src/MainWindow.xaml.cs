@@ -238,8 +238,8 @@ public partial class MainWindow : WpfWindow
                     break;
                 case "clipboard-write"
                     when _currentState == SessionState.Active
-                         && root.TryGetProperty("text", out var responseText)
-                         && responseText.GetString() is { Length: <= 16_384 } clipboardText:
+                         && root.TryGetProperty("text", out var textElement)
+                         && textElement.GetString() is { Length: <= 16_384 } clipboardText:
                     try
                     {
                         WpfClipboard.SetText(clipboardText);
@@ -406,7 +406,7 @@ public partial class MainWindow : WpfWindow
         // Only digits are kept, so spaced or dashed input such as "1234 5678 9012" is accepted.
         // Exactly 12 digits are required.
         var address = new string(RemoteAddressText.Text.Where(char.IsDigit).ToArray());
-        if (address.Length != 12 || _server is null)
+        if (address.Length != SessionService.CodeLength || _server is null)
         {
             ShowError("Bitte geben Sie eine vollständige zwölfstellige Adresse ein.");
             return;
